@@ -60,13 +60,13 @@ public class LauncherTests
 	}
 
 	const uint Address = 0x1000, Continuation = 0x3000, Frame = 0x8000, Top = 0xF000;
+	static readonly byte[] Code = (byte[])Launcher.GetMethod("Stub", BindingFlags.NonPublic | BindingFlags.Static)
+		.Invoke(null, new object[] { Address, 0x11111111u, 0x22222222u, Continuation });
 
 	static uint RunStub(string name)
 	{
-		byte[] code = (byte[])Launcher.GetMethod("Stub", BindingFlags.NonPublic | BindingFlags.Static)
-			.Invoke(null, new object[] { Address, 0x11111111u, 0x22222222u, Continuation });
 		byte[] m = new byte[0x10000];
-		code.CopyTo(m, (int)Address);
+		Code.CopyTo(m, (int)Address);
 		for (int i = 0; i < name.Length; i++) m[Frame - 0x110 + i] = (byte)name[i];
 		// eax, ecx, edx, ebx, esp, ebp, esi, edi
 		uint[] r = { 1, 2, 3, 4, Top, Frame, 7, 8 };
@@ -78,7 +78,7 @@ public class LauncherTests
 		Func<uint> pop = () => { uint v = d32((int)r[4]); r[4] += 4; return v; };
 		for (int steps = 0; ip != Continuation; steps++)
 		{
-			Assert.True(steps < 10000 && ip >= Address && ip < Address + code.Length, "stub left its code at " + ip.ToString("X"));
+			Assert.True(steps < 10000 && ip >= Address && ip < Address + Code.Length, "stub left its code at " + ip.ToString("X"));
 			int i = (int)ip;
 			sbyte s8 = (sbyte)m[i + 2];
 			switch (m[i])
