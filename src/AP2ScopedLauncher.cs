@@ -54,7 +54,7 @@ internal class AP2ScopedLauncher
     delegate int NativeTest(IntPtr name);
     static uint U(IntPtr p) { return (uint)p.ToInt32(); }
     static IntPtr P(uint p) { return new IntPtr(unchecked((int)p)); }
-    static bool Equal(byte[] a, byte[] b)
+    static bool StartsWith(byte[] a, byte[] b)
     {
         if (a.Length < b.Length) return false;
         for (int i = 0; i < b.Length; i++) if (a[i] != b[i]) return false;
@@ -190,7 +190,7 @@ internal class AP2ScopedLauncher
             // The descriptor must already hold the expected length fields and one of the two
             // directory prefixes. Otherwise the module is treated as not yet initialised, and
             // Activate retries on "not-ready".
-            if (BitConverter.ToUInt32(state, 16) != 4 || BitConverter.ToUInt32(state, 20) != 15 || (!Equal(state, AP2) && !Equal(state, APX))) throw new InvalidOperationException("not-ready");
+            if (BitConverter.ToUInt32(state, 16) != 4 || BitConverter.ToUInt32(state, 20) != 15 || (!StartsWith(state, AP2) && !StartsWith(state, APX))) throw new InvalidOperationException("not-ready");
             List<byte> expected = new List<byte>();
             expected.Add(0x68); expected.AddRange(BitConverter.GetBytes(descriptor));
             byte[] current = Read(p, P(site), 5);
@@ -200,14 +200,14 @@ internal class AP2ScopedLauncher
             if (current[0] == 0xE9)
             {
                 uint owned = site + 5 + BitConverter.ToUInt32(current, 1);
-                if (!Equal(Read(p, P(owned - 0x100), 8), Magic)) throw new Exception("AP2 分支已被其他补丁修改。");
+                if (!StartsWith(Read(p, P(owned - 0x100), 8), Magic)) throw new Exception("AP2 分支已被其他补丁修改。");
                 // A redirect combined with a descriptor not pointing at AP2 indicates a mixed
                 // state that the launcher refuses to repair in place.
-                if (!Equal(state, AP2)) throw new Exception("发现新旧目录切换混用，请退出游戏再启动。");
+                if (!StartsWith(state, AP2)) throw new Exception("发现新旧目录切换混用，请退出游戏再启动。");
                 return;
             }
             // Any byte pattern other than the untouched push of the descriptor is left alone.
-            if (!Equal(current, expected.ToArray())) throw new InvalidOperationException("not-ready");
+            if (!StartsWith(current, expected.ToArray())) throw new InvalidOperationException("not-ready");
             mem = VirtualAllocEx(p, IntPtr.Zero, (UIntPtr)4096, 0x3000, 0x04);
             if (mem == IntPtr.Zero) throw new Exception("分配补丁内存失败。");
             uint owner = U(mem);
@@ -238,9 +238,9 @@ internal class AP2ScopedLauncher
                             Write(p, P(site), redirect);
                             // The global descriptor is forced back to AP2, so only the redirect
                             // selects APX.
-                            if (!Equal(state, AP2)) Write(p, P(descriptor), AP2);
+                            if (!StartsWith(state, AP2)) Write(p, P(descriptor), AP2);
                             FlushInstructionCache(p, P(site), (UIntPtr)5);
-                            if (!Equal(Read(p, P(site), 5), redirect) || !Equal(Read(p, P(descriptor), 4), AP2)) throw new Exception("分支安装校验失败。");
+                            if (!StartsWith(Read(p, P(site), 5), redirect) || !StartsWith(Read(p, P(descriptor), 4), AP2)) throw new Exception("分支安装校验失败。");
                             committed = true;
                         }
                         catch
