@@ -94,7 +94,7 @@ internal class AP2ScopedLauncher
     static byte[] Stub(uint address, uint original, uint replacement, uint continuation)
     {
         List<byte> b = new List<byte>();
-        List<int> starts = new List<int>();
+        List<int> fails = new List<int>();
         List<int> done = new List<int>();
         // The original descriptor is pushed first, so a name that matches no target leaves it as
         // the result.
@@ -102,23 +102,23 @@ internal class AP2ScopedLauncher
         b.Add(0x9c); b.Add(0x60); b.AddRange(new byte[] { 0x8d, 0xb5, 0xf0, 0xfe, 0xff, 0xff });
         foreach (string t in Targets)
         {
-            starts.Clear();
+            fails.Clear();
             for (int i = 0; i < t.Length; i++)
             {
                 // The OR with 0x20 folds case on both sides, so "$2$sp1256" matches like
                 // "$2$SP1256". The four zero bytes that follow are a failure displacement filled
                 // in once this chain's end is known.
                 b.AddRange(new byte[] { 0x8a, 0x46, (byte)i, 0x0c, 0x20, 0x3c, (byte)(t[i] | 0x20), 0x0f, 0x85 });
-                starts.Add(b.Count); b.AddRange(new byte[4]);
+                fails.Add(b.Count); b.AddRange(new byte[4]);
             }
             // The terminator check rejects longer names that share a prefix, such as "$2$SP0222AX"
             // or "$2$SP12530".
             b.AddRange(new byte[] { 0x80, 0x7e, (byte)t.Length, 0, 0x0f, 0x85 });
-            starts.Add(b.Count); b.AddRange(new byte[4]);
+            fails.Add(b.Count); b.AddRange(new byte[4]);
             b.AddRange(new byte[] { 0xc7, 0x44, 0x24, 0x24 });
             b.AddRange(BitConverter.GetBytes(replacement));
             b.Add(0xe9); done.Add(b.Count); b.AddRange(new byte[4]);
-            foreach (int fail in starts)
+            foreach (int fail in fails)
             {
                 // Each failure displacement is relative to the end of its own 4-byte field. It
                 // lands at the current end of the buffer, which is the start of the next chain or
