@@ -148,11 +148,9 @@ internal class AP2ScopedLauncher
     static bool PatchWhilePaused(Process game, Action action, uint site)
     {
         List<IntPtr> h = new List<IntPtr>();
-        List<byte[]> contexts = new List<byte[]>();
-        ProcessThreadCollection threads = game.Threads;
         try
         {
-            foreach (ProcessThread t in threads)
+            foreach (ProcessThread t in game.Threads)
             {
                 IntPtr x = OpenThread(0x0002 | 0x0008 | 0x0040, false, t.Id);
                 if (x == IntPtr.Zero) throw new Exception("无法暂停游戏线程，未安装补丁。");
@@ -162,7 +160,6 @@ internal class AP2ScopedLauncher
                 // the context flags and must be set before the call.
                 byte[] c = new byte[716];
                 Array.Copy(BitConverter.GetBytes(0x10001), c, 4);
-                contexts.Add(c);
                 if (!GetThreadContext(x, c)) throw new Exception("无法校验线程位置，未安装补丁。");
                 // The instruction pointer is read from offset 184 of this context buffer.
                 uint eip = BitConverter.ToUInt32(c, 184);
@@ -252,7 +249,6 @@ internal class AP2ScopedLauncher
                             throw;
                         }
                         finally { uint ignored; VirtualProtectEx(p, P(site), (UIntPtr)5, old2, out ignored); }
-                        return;
                     }, site))
                     break;
                 else Thread.Sleep(20);
@@ -332,7 +328,7 @@ internal class AP2ScopedLauncher
                 try
                 {
                     int r = test(s);
-                    if (r != (target ? unchecked((int)0x22222222) : unchecked((int)0x11111111))) throw new Exception("Native scope test failed: " + name);
+                    if (r != (target ? 0x22222222 : 0x11111111)) throw new Exception("Native scope test failed: " + name);
                     checks++;
                 }
                 finally { Marshal.FreeHGlobal(s); }
