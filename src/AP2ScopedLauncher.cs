@@ -197,7 +197,7 @@ internal class AP2ScopedLauncher
             if (current[0] == 0xE9)
             {
                 uint owned = site + 5 + BitConverter.ToUInt32(current, 1);
-                if (!StartsWith(Read(p, P(owned - 0x100), 8), Magic)) throw new Exception("AP2 分支已被其他补丁修改。");
+                if (!StartsWith(Read(p, P(owned - 0x100), Magic.Length), Magic)) throw new Exception("AP2 分支已被其他补丁修改。");
                 // A redirect combined with a descriptor not pointing at AP2 indicates a mixed
                 // state that the launcher refuses to repair in place.
                 if (!StartsWith(state, AP2)) throw new Exception("发现新旧目录切换混用，请退出游戏再启动。");
@@ -212,8 +212,8 @@ internal class AP2ScopedLauncher
             // fields at 48 and 52, mirroring offsets 16 and 20 of the original), and stub code at
             // 256.
             byte[] payload = new byte[4096];
-            Array.Copy(Magic, payload, 8);
-            Array.Copy(APX, 0, payload, 32, 4);
+            Array.Copy(Magic, payload, Magic.Length);
+            Array.Copy(APX, 0, payload, 32, APX.Length);
             Array.Copy(BitConverter.GetBytes(4), 0, payload, 48, 4);
             Array.Copy(BitConverter.GetBytes(15), 0, payload, 52, 4);
             byte[] stub = Stub(owner + 256, descriptor, owner + 32, site + 5);
@@ -237,7 +237,7 @@ internal class AP2ScopedLauncher
                             // selects APX.
                             if (!StartsWith(state, AP2)) Write(p, P(descriptor), AP2);
                             FlushInstructionCache(p, P(site), (UIntPtr)5);
-                            if (!StartsWith(Read(p, P(site), 5), redirect) || !StartsWith(Read(p, P(descriptor), 4), AP2)) throw new Exception("分支安装校验失败。");
+                            if (!StartsWith(Read(p, P(site), redirect.Length), redirect) || !StartsWith(Read(p, P(descriptor), AP2.Length), AP2)) throw new Exception("分支安装校验失败。");
                             committed = true;
                         }
                         catch
